@@ -2,7 +2,6 @@
  * under Mono on Linux, which has no Windows API. Only the call made on the start path is here. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
-#include <stddef.h>
 
 /* The handle of a module already loaded into this process, or of the program itself for null.
  * Mono passes the name as UTF-8 (the import has no CharSet, so it is marshalled as ANSI). */

@@ -2,7 +2,6 @@
  * Mono on Linux, which has no Windows API. Only the call made on the start path is here.
  * Nothing on this machine produces Windows keyboard input, so the hook procedure is kept but never
  * called. */
-#include <stddef.h>
 
 typedef void *(*HookProc)(int code, void *w, void *l);
 

@@ -10,8 +10,7 @@ namespace ZenreRel.Tests
         const string RUN = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
         static object Call(string name, params object[] args) =>
-            typeof(PeekForm).Assembly.GetType("ZenreRel.Program")
-                .GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+            typeof(Program).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
 
         [Fact]
         public void Toggle_writes_and_removes_the_run_value()
