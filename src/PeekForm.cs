@@ -49,9 +49,9 @@ namespace ZenreRel {
 
     public void Show(string p, Rectangle near) {
       path = p;
-      // Disposing here frees the previous PictureBox image handles and TextBox contents, which
-      // Clear alone would leave alive.
-      foreach (Control c in body.Controls) c.Dispose();
+      // Disposing here frees the previous controls and TextBox contents, which Clear alone would
+      // leave alive; a PictureBox or Label does not dispose its Image, so that is freed after it.
+      foreach (Control c in body.Controls) { var img = (c as PictureBox)?.Image ?? (c as Label)?.Image; c.Dispose(); img?.Dispose(); }
       body.Controls.Clear();
 
       var isDir = Directory.Exists(p);
@@ -113,6 +113,7 @@ namespace ZenreRel {
             Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Yu Gothic UI", 11f),
             Text = fi.Name + "\n\n" + meta + "\n\nEnter でいつものアプリで開きます",
             Image = icon?.ToBitmap(), ImageAlign = ContentAlignment.TopCenter, Padding = new Padding(0, 40, 0, 0) });
+          icon?.Dispose();
           size = new Size(420, 300);
         }
       } catch (Exception e) {

@@ -38,6 +38,10 @@ namespace ZenreRel.Tests
             Assert.IsType<PictureBox>(body);
             Assert.Contains("100 × 50", title);
             Assert.Equal(new Size(320, 200 + 36), form.ClientSize);
+            // The next preview frees the picture it replaces.
+            var shown = ((PictureBox)body).Image;
+            Show(File("pic2.png", ms.ToArray()));
+            Assert.Throws<ArgumentException>(() => shown.Width);
         }
 
         [Fact]
