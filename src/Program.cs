@@ -55,7 +55,7 @@ namespace ZenreRel
 
                 form = new PeekForm();
                 // ウインドウの HWND をここで作っておく。
-                var _h = form.Handle;
+                _ = form.Handle;
                 // After the form handle exists there is a UI context; the fallback covers the case
                 // where none is installed yet.
                 ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
@@ -106,7 +106,7 @@ namespace ZenreRel
                 && Marshal.ReadInt32(l) == 0x20
                 && Marshal.ReadIntPtr(l, 16) != MINE
                 && !Mod()) {
-                nint fg = Native.GetForegroundWindow();
+                var fg = Native.GetForegroundWindow();
                 // Space は出すのもしまうのも同じ
                 if (form.Visible && fg == form.Handle) {
                     // Hiding must happen on the UI thread; the hook only posts and returns at
