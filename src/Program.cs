@@ -103,7 +103,7 @@ namespace ZenreRel
             // Reads vkCode at offset 0 and dwExtraInfo at offset 16 of the hook struct; Space with
             // a modifier or with our marker falls through.
             if (code >= 0 && w == (IntPtr)Native.WM_KEYDOWN
-                && Marshal.ReadInt32(l) == 0x20
+                && Marshal.ReadInt32(l) == Native.VK_SPACE
                 && Marshal.ReadIntPtr(l, 16) != MINE
                 && !Mod()) {
                 var fg = Native.GetForegroundWindow();
@@ -137,15 +137,15 @@ namespace ZenreRel
         {
             // 合成キーも WH_KEYBOARD_LL に入るので、印を付けて自分のフックでは飲まない
             Native.keybd_event(Native.VK_SPACE, 0, 0, new UIntPtr(1313164111u));
-            // Flag 2 is key-up; both events carry the marker so the hook lets them pass.
-            Native.keybd_event(Native.VK_SPACE, 0, 2, new UIntPtr(1313164111u));
+            // Both the key-down and the key-up carry the marker so the hook lets them pass.
+            Native.keybd_event(Native.VK_SPACE, 0, Native.KEYEVENTF_KEYUP, new UIntPtr(1313164111u));
         }
 
         // 修飾キーが押されているか（Ctrl＋Space などは横取りしない）
         static bool Mod()
         {
             // Shift, Ctrl, Alt and both Windows keys; the high bit means currently down.
-            foreach (int vk in new[]{0x10,0x11,0x12,0x5B,0x5C})
+            foreach (int vk in new[]{Native.VK_SHIFT,0x11,0x12,0x5B,0x5C})
                 if ((Native.GetAsyncKeyState(vk) & 0x8000) != 0) return true;
             return false;
         }
